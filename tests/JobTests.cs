@@ -76,10 +76,7 @@ public class JobTests
     {
         string dir = Env.Fresh();
         Publisher.Publish(Path.Combine(dir, "cdn"));
-        var dl = new MiniGameDownloader(Env.CdnUrl(dir), "rps", 1);
-        bool? ok = null;
-        XWCoroutine.StartCo(dl.Run(r => ok = r));
-        Env.Run(() => ok != null);
+        var (dl, ok) = Env.Download(dir);
 
         Assert.False(ok);
         Assert.Equal(NoSignature, dl.Error);

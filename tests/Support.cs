@@ -57,6 +57,16 @@ static class Env
 
     public static string CdnUrl(string dir) => new Uri(Path.Combine(dir, "cdn") + "/").AbsoluteUri;
 
+    /// <summary>Runs MiniGameDownloader for rps v1 from the test's CDN folder to its end.</summary>
+    public static (MiniGameDownloader, bool) Download(string dir)
+    {
+        var dl = new MiniGameDownloader(CdnUrl(dir), "rps", 1);
+        bool? ok = null;
+        XWCoroutine.StartCo(dl.Run(r => ok = r));
+        Run(() => ok != null);
+        return (dl, ok.Value);
+    }
+
     public static void Run(Func<bool> done, double seconds = 10) =>
         Assert.True(PlayerLoop.RunUntil(done, seconds), "timed out");
 
