@@ -23,7 +23,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation(this);
+            var op = new UnityWebRequestAsyncOperation();
             Task.Run(async () =>
             {
                 try { await Fetch(); }
@@ -67,9 +67,5 @@ namespace UnityEngine.Networking
         public string text => data == null ? null : Encoding.UTF8.GetString(data);
     }
 
-    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-        public UnityWebRequest webRequest { get; }
-    }
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 }
