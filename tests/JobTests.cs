@@ -21,10 +21,14 @@ public class JobTests
         using var server = Env.Server(dir);
         var go = new GameObject("lobby");
         var lobby = go.AddComponent<PcLobbySmokeLauncher>();
-        lobby.GatewayUrl = server.GatewayUrl + "?pid=1";
+        lobby.GatewayUrl = "ws://127.0.0.1:" + Env.FreePort() + "/ws";
         lobby.CdnBase = Env.CdnUrl(dir);
         Env.Run(() => GUI.lastScreen.Contains("<Enter Lobby>"));
 
+        GUI.QueueClick("Enter Lobby");
+        Env.Run(() => GUI.lastScreen.Contains("Status: connect failed"));
+        Assert.Contains("<Enter Lobby>", GUI.lastScreen);
+        lobby.GatewayUrl = server.GatewayUrl + "?pid=1";
         GUI.QueueClick("Enter Lobby");
         Env.Run(() => GUI.lastScreen.Contains("- rps v1 players 2-2"));
         GUI.QueueClick("Random Match");

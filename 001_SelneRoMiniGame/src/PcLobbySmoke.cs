@@ -88,13 +88,15 @@ namespace SelneRo.MiniGame
             var gateway = ResolvedGatewayUrl();
             _status = "connecting " + gateway;
             _socket?.close();
-            _socket = new XWebSocket();
-            // The callback may report an error with a null socket. On failure, the old channel and
-            // the lobby flags are left as they were.
+            var socket = _socket = new XWebSocket();
+            // The callback may report an error with a null socket. On failure, the socket field is
+            // cleared so Enter Lobby can connect again; the old channel and the lobby flags are
+            // left as they were.
             _socket.Connect(gateway, (sock, err) =>
             {
                 if (!string.IsNullOrEmpty(err) || sock == null)
                 {
+                    if (_socket == socket) _socket = null;
                     _status = "connect failed: " + err;
                     Debug.LogError("[PcLobby] " + _status);
                     return;

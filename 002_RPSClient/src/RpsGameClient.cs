@@ -99,8 +99,9 @@ namespace RPS.Client
 
         private void OnPrefabLoaded(object loaded)
         {
-            // The load is asynchronous; if OnExit ran first the prefab is not instantiated.
-            if (_ctx == null) return;
+            // The load is asynchronous; if OnExit ran first, or an earlier load already made the
+            // view, the prefab is not instantiated.
+            if (_ctx == null || _view != null) return;
             var prefab = loaded as GameObject;
             if (prefab == null)
             {
