@@ -178,7 +178,7 @@ namespace SelneRo.MiniGame
                         bcast[i] = (byte)(ip[i] | (~mask[i] & 0xFF));
                     IPAddress ba = new IPAddress(bcast);
                     result.Add(ba);
-                    Debug.Log("[DevTest] nic=" + ni.Name + " ip=" + addr.Address + " mask=" + string.Join(".", mask) + " bc=" + (ba == null ? null : ba.ToString()));
+                    Debug.Log("[DevTest] nic=" + ni.Name + " ip=" + addr.Address + " mask=" + string.Join(".", mask) + " bc=" + ba);
                 }
             }
             return result;

@@ -34,7 +34,7 @@ namespace SelneRo.MiniGame
 
         // 下载 pc 平台目录下的全部资产。
         private string RemoteBase =>
-            _cdnBase + _gameId + "/" + _version + "/" + "pc" + "/";
+            _cdnBase + _gameId + "/" + _version + "/pc/";
 
         public IEnumerator Run(Action<bool> onDone)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using XWorld.Framework.Protocol;
 using UnityEngine;
 
